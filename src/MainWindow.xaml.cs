@@ -50,8 +50,8 @@ namespace UniDown
         public MainWindow()
         {
             InitializeComponent();
-            DataContext = this; // IMPORTANT
 			ToggleConsoleMenuCommand = new RelayCommand(ToggleConsoleMenu);
+            DataContext = this; // IMPORTANT
 			LoadCompletedDownloads();
             ApplyTheme();
             _ = InitializeToolsAsync();
