@@ -41,10 +41,10 @@ namespace UniDown
 				};
 
 				using var process = Process.Start(psi);
-				string output = await process.StandardOutput.ReadToEndAsync();
+				string version = (await process.StandardOutput.ReadToEndAsync()).Trim();
 				await process.WaitForExitAsync();
 
-				return process.ExitCode == 0 && output.Trim() != "" ? output.Trim() : null;
+				return process.ExitCode == 0 && version != "" ? version : null;
 			}
 			catch
 			{
