@@ -12,9 +12,10 @@ namespace UniDown
 	// from their release pages. Nothing here throws: every failure becomes a message.
 	public static class ToolsUpdater
 	{
-		private static readonly string ToolsDir = AppContext.BaseDirectory;
+		public static string YtDlpPath => ToolPath("yt-dlp.exe");
 
-		public static string YtDlpPath => Path.Combine(ToolsDir, "yt-dlp.exe");
+		// The tools live next to UniDown.exe.
+		private static string ToolPath(string name) => Path.Combine(AppContext.BaseDirectory, name);
 
 		private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
 
@@ -106,7 +107,7 @@ namespace UniDown
 		private static async Task<string> InstallFromZipAsync(
 			Action<string> log, string tool, string url, params string[] files)
 		{
-			if (files.All(f => File.Exists(Path.Combine(ToolsDir, f))))
+			if (files.All(f => File.Exists(ToolPath(f))))
 				return tool + " is already installed.";
 
 			try
@@ -115,9 +116,9 @@ namespace UniDown
 				using var zip = new ZipArchive(new MemoryStream(await Http.GetByteArrayAsync(url)));
 
 				foreach (var entry in zip.Entries.Where(e => files.Contains(e.Name)))
-					entry.ExtractToFile(Path.Combine(ToolsDir, entry.Name), overwrite: true);
+					entry.ExtractToFile(ToolPath(entry.Name), overwrite: true);
 
-				string missing = files.FirstOrDefault(f => !File.Exists(Path.Combine(ToolsDir, f)));
+				string missing = files.FirstOrDefault(f => !File.Exists(ToolPath(f)));
 				if (missing != null)
 					throw new InvalidDataException(missing + " is not in the archive");
 
