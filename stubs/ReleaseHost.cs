@@ -67,9 +67,10 @@ namespace UniDown.Stubs
 						? Directory.GetDirectories(tags).Select(Path.GetFileName).Max(StringComparer.Ordinal)
 						: null;
 
-					response.StatusCode = newest == null ? 404 : 302;
 					if (newest != null)
-						response.RedirectLocation = $"{Url}/{parts[0]}/{parts[1]}/releases/tag/{newest}";
+						response.Redirect($"{Url}/{parts[0]}/{parts[1]}/releases/tag/{newest}");
+					else
+						response.StatusCode = 404;
 				}
 				else if (File.Exists(file))
 				{
