@@ -125,7 +125,9 @@ namespace UniDown
 
 				Process.WaitForExit();
 
-				Status = Process.ExitCode == 0
+				Status = CancelRequested
+					? "Cancelled"
+					: Process.ExitCode == 0
 					? "Completed"
 					: "Failed";
 			}
