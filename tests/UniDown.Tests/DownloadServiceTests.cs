@@ -80,6 +80,25 @@ namespace UniDown.Tests
 			silent.Stop();
 		}
 
+		// DownloadItem.Start runs "yt-dlp.exe" from the tools folder (found there on PATH here) until it
+		// exits; a cancel while yt-dlp waits on a silent server must not end as Failed.
+		[Fact]
+		public async Task CancelledItemStartStaysCancelled()
+		{
+			Environment.SetEnvironmentVariable("PATH", ToolsDir + ":" + Environment.GetEnvironmentVariable("PATH"));
+			var silent = new TcpListener(IPAddress.Loopback, 0);
+			silent.Start();
+			var item = new DownloadItem { Url = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/clip", SaveFolder = _tempDir };
+
+			var run = Task.Run(item.Start);
+			using var connection = await silent.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromMinutes(1));
+			item.Cancel();
+			await run.WaitAsync(TimeSpan.FromMinutes(1));
+
+			Assert.Equal("Cancelled", item.Status);
+			silent.Stop();
+		}
+
 		[Fact]
 		public async Task MissingYtDlpFailsWithoutThrowing()
 		{
