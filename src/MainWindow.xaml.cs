@@ -24,7 +24,7 @@ namespace UniDown
             Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "UniDown",
-                "completed.json");
+                CompletedFile);
 
         private bool _isDownloading;
         private ConsoleWindow _consoleWindow;
